@@ -4,6 +4,8 @@ using Xunit;
 
 public class GedClientTests
 {
+    static string[] Codes(GedClient c) => new[] { c.typeAlpha_Galaxie, c.typeAlpha_Mobile, c.typeAlpha_Navigateur, c.typeAlpha_Outlook, c.typeAlpha_RendaTo };
+
     [Fact]
     public void TypeCodesComeFromTheTypesFileElse99()
     {
@@ -12,7 +14,11 @@ public class GedClientTests
             "<types><type id=\"12\">RendaTo Mobile</type><type id=\"7\">RendaTo.fr</type><type id=\"3\">Autre</type></types>");
         var client = new GedClient { PathOutput = dir };
         client.GetTypeDocAlphaExpert();
-        Assert.Equal(new[] { "99", "12", "99", "99", "7" }, new[] { client.typeAlpha_Galaxie, client.typeAlpha_Mobile,
-            client.typeAlpha_Navigateur, client.typeAlpha_Outlook, client.typeAlpha_RendaTo });
+        Assert.Equal(new[] { "99", "12", "99", "99", "7" }, Codes(client));
+
+        File.Delete(Path.Combine(dir, "AlphaExpert.Types.xml"));
+        client = new GedClient { PathOutput = dir };
+        client.GetTypeDocAlphaExpert();
+        Assert.Equal(new[] { "99", "99", "99", "99", "99" }, Codes(client));
     }
 }

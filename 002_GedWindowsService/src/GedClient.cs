@@ -46,13 +46,12 @@ namespace Ged.WindowsService
 
         /// <summary>
         /// Reads the type codes from the XML file in the output folder, matching each &lt;type&gt;
-        /// element by its exact text. Any code that is not found becomes "99". When the file is
-        /// absent, only the RendaTo.fr code is set, to "99", and the other codes keep their earlier
-        /// values.
+        /// element by its exact text. Any code that is not found, or every code when the file is
+        /// absent, becomes "99".
         /// </summary>
         public void GetTypeDocAlphaExpert()
         {
-            typeAlpha_RendaTo = "99";
+            typeAlpha_Galaxie = typeAlpha_Mobile = typeAlpha_Navigateur = typeAlpha_Outlook = typeAlpha_RendaTo = "99";
             if (File.Exists(Path.Combine(PathOutput, typeDocAlphaFile)))
             {
                 XDocument doc = XDocument.Load(Path.Combine(PathOutput, typeDocAlphaFile));

@@ -9,7 +9,7 @@ namespace Ged.WindowsService
 {
     public class ServiceGed : ServiceBase
     {
-        private static string settingsFile = "S-DOC.settings.txt";
+        private static string settingsFile = "RENDATO.settings.txt";
         private static Timer aTimer;
         private static DateTime dateStart = DateTime.Now;
         private System.ComponentModel.IContainer components;
@@ -140,7 +140,7 @@ namespace Ged.WindowsService
                 Log.LogMessageToFile("Running updater");
                 var startInfo = new ProcessStartInfo()
                 {
-                    FileName = "Ged.Updater.exe",
+                    FileName = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Ged.Updater.exe"),
                     UseShellExecute = false,
                     RedirectStandardError = true,
                     RedirectStandardInput = true,
@@ -149,8 +149,7 @@ namespace Ged.WindowsService
                     ErrorDialog = false,
                     WindowStyle = ProcessWindowStyle.Hidden
                 }; 
-                // Started from the service folder set as current directory on an earlier tick, or
-                // the process default on the first one.
+                // Started from the service's own folder, where it is installed with the service.
                 Process.Start(startInfo);
                 this.Stop();
                 return true;
@@ -170,7 +169,7 @@ namespace Ged.WindowsService
         private void InitializeComponent()
         {
             components = new System.ComponentModel.Container();
-            this.ServiceName = "Service.SDOC";
+            this.ServiceName = "Service.RENDATO";
         }
     }
 }

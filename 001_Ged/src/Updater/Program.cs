@@ -45,8 +45,8 @@ namespace Ged.Updater
                 if (((HttpWebResponse)response).LastModified > lastUpdate)
                 {
                     Log.LogMessageToFile("Downloading update");
-                    String exeDirectory = Path.GetDirectoryName(Assembly.GetEntryAssembly().CodeBase);
-                    exeDirectory = new Uri(exeDirectory).LocalPath;
+                    String exeDirectory = new Uri(Assembly.GetEntryAssembly().CodeBase).LocalPath;
+                    exeDirectory = Path.GetDirectoryName(exeDirectory);
 
                     using (Stream source = ((HttpWebResponse) await WebRequest.Create(updateUrl).GetResponseAsync()).GetResponseStream())
                     using (var file = File.OpenWrite(tempPath)) {
