@@ -24,7 +24,7 @@ namespace Ged.WindowsService
         public string Email { get; set; }
         public string Password { get; set; }
         public string Account { get; set; }
-        private static string baseurl = "https://documents.example/";
+        private static string baseurl = System.Configuration.ConfigurationManager.AppSettings["baseurl"] ?? "https://documents.example/";
         public int Frequency { get; set; }
         public string PathOutput { get; set; }
         public string OutputFormat { get; set; }
@@ -138,8 +138,11 @@ namespace Ged.WindowsService
             }
 
             // Stays null when the response has no .ASPXAUTH cookie, which makes the next call try
-            // to sign in again.
-            authCookie = ((HttpWebResponse)await request.GetResponseAsync()).Cookies[".ASPXAUTH"];
+            // to sign in again. The response is closed so that its connection serves the next call.
+            using (var response = (HttpWebResponse)await request.GetResponseAsync())
+            {
+                authCookie = response.Cookies[".ASPXAUTH"];
+            }
             ConnectionChanged?.Invoke(this, EventArgs.Empty);
         }
 

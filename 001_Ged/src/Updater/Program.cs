@@ -13,7 +13,7 @@ namespace Ged.Updater
     class Program
     {
         static string settingsFile = "RENDATO.settings.txt";
-        static string updateUrl = @"https://apps.rendato.example/Windows/Update.zip";
+        static string updateUrl = System.Configuration.ConfigurationManager.AppSettings["updateUrl"] ?? @"https://apps.rendato.example/Windows/Update.zip";
 
         static void Main(string[] args)
         {
