@@ -190,8 +190,8 @@ namespace Ged.WindowsService
                         // Characters that Windows forbids in file names are removed; only the
                         // extension of the name is used in the final file name, but the dossier
                         // name is used whole.
-                        name = name.Replace(@"\", "").Replace("/", "").Replace(":", "").Replace("*", "").Replace("\"", "").Replace("<", "").Replace(">", "").Replace("|", "");
-                        dossier = dossier.Replace(@"\", "").Replace("/", "").Replace(":", "").Replace("*", "").Replace("\"", "").Replace("<", "").Replace(">", "").Replace("|", "");
+                        name = name.Replace(@"\", "").Replace("/", "").Replace(":", "").Replace("*", "").Replace("\"", "").Replace("<", "").Replace(">", "").Replace("|", "").Replace("?", "");
+                        dossier = dossier.Replace(@"\", "").Replace("/", "").Replace(":", "").Replace("*", "").Replace("\"", "").Replace("<", "").Replace(">", "").Replace("|", "").Replace("?", "");
 
                         using (var requestDoc = new WebClient())
                         {
