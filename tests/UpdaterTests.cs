@@ -5,12 +5,13 @@ using Xunit;
 
 public class UpdaterTests
 {
-    static string Serve(string zipName, string entry)
+    static string Serve(string zipName, params string[] entries)
     {
         string zip = Path.Combine(StandIn.Files, zipName);
         using (ZipArchive archive = ZipFile.Open(zip, ZipArchiveMode.Create))
-        using (var writer = new StreamWriter(archive.CreateEntry(entry).Open()))
-            writer.Write("mise à jour");
+            foreach (string entry in entries)
+                using (var writer = new StreamWriter(archive.CreateEntry(entry).Open()))
+                    writer.Write(entry.EndsWith("/") ? "" : "mise à jour");
         string dir = StandIn.Install(zipName);
         parametres.WriteToXmlFile(Path.Combine(dir, "RENDATO.settings.txt"), new parametres());
         return dir;
@@ -23,9 +24,9 @@ public class UpdaterTests
     }
 
     [Fact]
-    public void NewerZipIsUnpackedBesideTheExeOnce()
+    public void NewerZipIsUnpackedBesideTheExeOnceWithItsFolders()
     {
-        string dir = Serve("Update.zip", "LisezMoi.txt"), unpacked = Path.Combine(dir, "LisezMoi.txt");
+        string dir = Serve("Update.zip", "Doc/", "Doc/LisezMoi.txt"), unpacked = Path.Combine(dir, "Doc", "LisezMoi.txt");
         var lastUpdate = Update(dir).LastUpdate;
         Assert.Equal("mise à jour", File.ReadAllText(unpacked));
         Assert.NotNull(lastUpdate);

@@ -42,7 +42,9 @@ namespace Ged.Updater
                 webRequest.Method = "HEAD";
 
                 var response = await webRequest.GetResponseAsync();
-                if (((HttpWebResponse)response).LastModified > lastUpdate)
+                DateTime lastModified = ((HttpWebResponse)response).LastModified;
+                response.Close();
+                if (lastModified > lastUpdate)
                 {
                     Log.LogMessageToFile("Downloading update");
                     String exeDirectory = new Uri(Assembly.GetEntryAssembly().CodeBase).LocalPath;
@@ -68,7 +70,12 @@ namespace Ged.Updater
                             {
                                 throw new IOException("Entry is outside the target directory: " + entry.FullName);
                             }
-                            entry.ExtractToFile(destinationPath, true);
+                            // Creates the entry's folder, or the folder that a folder entry stands for.
+                            Directory.CreateDirectory(Path.GetDirectoryName(destinationPath));
+                            if (entry.Name.Length > 0)
+                            {
+                                entry.ExtractToFile(destinationPath, true);
+                            }
                         }
                     }
 
