@@ -246,10 +246,12 @@ namespace Ged.WindowsService
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
             request.CookieContainer = new CookieContainer();
             request.CookieContainer.Add(authCookie);
-            WebResponse response = await request.GetResponseAsync();
-            StreamReader reader = new StreamReader(response.GetResponseStream());
-            string returnVal = await reader.ReadToEndAsync();
-            return JsonConvert.DeserializeObject<string[]>(returnVal);
+            using (WebResponse response = await request.GetResponseAsync())
+            using (StreamReader reader = new StreamReader(response.GetResponseStream()))
+            {
+                string returnVal = await reader.ReadToEndAsync();
+                return JsonConvert.DeserializeObject<string[]>(returnVal);
+            }
         }
 
         public async Task<AccountInfo> GetAccountInfo()
@@ -259,11 +261,13 @@ namespace Ged.WindowsService
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
             request.CookieContainer = new CookieContainer();
             request.CookieContainer.Add(authCookie);
-            WebResponse response = await request.GetResponseAsync();
-            StreamReader reader = new StreamReader(response.GetResponseStream());
-            string returnVal = await reader.ReadToEndAsync();
-            var accountInfo = JsonConvert.DeserializeObject<AccountInfo>(returnVal);
-            return accountInfo;
+            using (WebResponse response = await request.GetResponseAsync())
+            using (StreamReader reader = new StreamReader(response.GetResponseStream()))
+            {
+                string returnVal = await reader.ReadToEndAsync();
+                var accountInfo = JsonConvert.DeserializeObject<AccountInfo>(returnVal);
+                return accountInfo;
+            }
         }
 
         /// <summary>

@@ -100,7 +100,7 @@ namespace Ged.WindowsService
                 // Any failure, including a missing settings file on reread, ends here; the error
                 // is logged and the timer still restarts.
                 client.Logout();
-                string stackTrace = Environment.StackTrace.ToString();
+                string stackTrace = ex.StackTrace;
                 Log.LogMessageToFile(ex.Message);
                 Log.LogMessageToFile("STACK - " + stackTrace);
                 return;

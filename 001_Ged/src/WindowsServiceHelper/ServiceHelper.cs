@@ -22,6 +22,10 @@ namespace Ged.WindowsServiceHelper
             {
                 return false;
             }
+            finally
+            {
+                service.Dispose();
+            }
         }
 
         public static bool StopService(int timeoutMilliseconds)
@@ -38,6 +42,10 @@ namespace Ged.WindowsServiceHelper
             catch
             {
                 return false;
+            }
+            finally
+            {
+                service.Dispose();
             }
         }
 
@@ -65,6 +73,10 @@ namespace Ged.WindowsServiceHelper
             catch (Exception)
             {
                 return "Service introuvable";
+            }
+            finally
+            {
+                service.Dispose();
             }
         }
     }
