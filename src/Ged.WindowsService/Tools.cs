@@ -6,11 +6,11 @@ namespace Ged.WindowsService
     public class Tools
     {
         static string appPath = AppDomain.CurrentDomain.BaseDirectory;
-        static string typeDocAlphaFile = "LogFile.txt";
+        static string logFile = "LogFile.txt";
 
         public void LogMessageToFile(string msg)
         {
-            string fileName = Path.Combine(appPath, typeDocAlphaFile);
+            string fileName = Path.Combine(appPath, logFile);
 
             FileInfo fi = new System.IO.FileInfo(fileName);
 
