@@ -50,7 +50,7 @@ namespace Ged.Updater
                     String exeDirectory = new Uri(Assembly.GetEntryAssembly().CodeBase).LocalPath;
                     exeDirectory = Path.GetDirectoryName(exeDirectory);
 
-                    using (Stream source = ((HttpWebResponse) await WebRequest.Create(updateUrl).GetResponseAsync()).GetResponseStream())
+                    using (Stream source = (await WebRequest.Create(updateUrl).GetResponseAsync()).GetResponseStream())
                     using (var file = File.OpenWrite(tempPath)) {
                         source.CopyTo(file);
                     }

@@ -59,27 +59,27 @@ namespace Ged.WindowsService
                 typeAlpha_Galaxie = doc.Root.Elements("type")
                         .Where(typeDoc => typeDoc.Value == "RendaTo Galaxie")
                         .Select(typeDoc => typeDoc.Attribute("id").Value)
-                        .FirstOrDefault()?.ToString();
+                        .FirstOrDefault();
 
                 typeAlpha_Mobile = doc.Root.Elements("type")
                        .Where(typeDoc => typeDoc.Value == "RendaTo Mobile")
                        .Select(typeDoc => typeDoc.Attribute("id").Value)
-                       .FirstOrDefault()?.ToString();
+                       .FirstOrDefault();
 
                 typeAlpha_Navigateur = doc.Root.Elements("type")
                        .Where(typeDoc => typeDoc.Value == "RendaTo Navigateur Web")
                        .Select(typeDoc => typeDoc.Attribute("id").Value)
-                       .FirstOrDefault()?.ToString();
+                       .FirstOrDefault();
 
                 typeAlpha_Outlook = doc.Root.Elements("type")
                        .Where(typeDoc => typeDoc.Value == "RendaTo Outlook")
                        .Select(typeDoc => typeDoc.Attribute("id").Value)
-                       .FirstOrDefault()?.ToString();
+                       .FirstOrDefault();
 
                 typeAlpha_RendaTo = doc.Root.Elements("type")
                        .Where(typeDoc => typeDoc.Value == "RendaTo.fr")
                        .Select(typeDoc => typeDoc.Attribute("id").Value)
-                       .FirstOrDefault()?.ToString();
+                       .FirstOrDefault();
 
                 if (String.IsNullOrEmpty(typeAlpha_Galaxie))
                 {
@@ -170,7 +170,7 @@ namespace Ged.WindowsService
                     client.Headers.Add("Content-Type", "application/json");
 
                     var data = client.DownloadString(url);
-                    jsonString = data.ToString();
+                    jsonString = data;
                     dynamic json = JsonConvert.DeserializeObject(data);
 
                     // At most 50 documents are handled per call; any beyond that wait for a later
@@ -265,8 +265,7 @@ namespace Ged.WindowsService
             using (StreamReader reader = new StreamReader(response.GetResponseStream()))
             {
                 string returnVal = await reader.ReadToEndAsync();
-                var accountInfo = JsonConvert.DeserializeObject<AccountInfo>(returnVal);
-                return accountInfo;
+                return JsonConvert.DeserializeObject<AccountInfo>(returnVal);
             }
         }
 

@@ -74,10 +74,9 @@ namespace Ged.WindowsService
                 }
                 // If the settings file is missing, LastId keeps its default and the download runs
                 // with no credentials loaded.
-                string lastId = client.LastId.ToString();
                 try
                 {
-                    await client.GetDocuments(lastId, client.PathOutput);
+                    await client.GetDocuments(client.LastId.ToString(), client.PathOutput);
                 }
                 finally
                 {
@@ -100,9 +99,8 @@ namespace Ged.WindowsService
                 // Any failure, including a missing settings file on reread, ends here; the error
                 // is logged and the timer still restarts.
                 client.Logout();
-                string stackTrace = ex.StackTrace;
                 Log.LogMessageToFile(ex.Message);
-                Log.LogMessageToFile("STACK - " + stackTrace);
+                Log.LogMessageToFile("STACK - " + ex.StackTrace);
                 return;
             }
             finally
